@@ -189,11 +189,11 @@ namespace PDF_FlateDecode
                                 
                                 DeflateStream decompressedStreamFinal = new DeflateStream(
                                     new MemoryStream(compressedStream, 2, (j-1)), CompressionMode.Decompress);
+                                compressedCount = 0;
                                 try
                                 {
                                     decompressedStreamFinal.Read(decompressedStream, 0, (j-1));
 
-                                    compressedCount = 0;
                                     internalJSChecking jsChecker = new internalJSChecking();
                                     if (jsChecker.checkJS(decompressedStream))
                                     {
@@ -302,9 +302,9 @@ namespace PDF_FlateDecode
                                 lastDelimiter = 62; //'>';
                                 state = 13;
                             }
-                            else if (bt == ')')
+                            else if (bt == '(')
                             {
-                                lastDelimiter = 62; //'>';
+                                lastDelimiter = 41; //')'
                                 state = 13;
                             }
                             else if (!whiteChar(bt)) state =0; //White space is ignored

@@ -104,6 +104,8 @@ namespace PDF_FlateDecode
         public void JavaScriptWithMetadataIsLowRisk()
         {
             Assert.Equal("Low risk", Check(Text(JavaScriptAction), Text("<< /Title <48656C6C6F> >>")));
+            Assert.Equal("Low risk", Check(Text(JavaScriptAction), Text("<< /Title (Quarterly report) >>")));
+            Assert.Equal("Medium risk", Check(Text(JavaScriptAction), Text("<< /Title () /Author <> >>")));
         }
 
         [Fact]
@@ -117,6 +119,8 @@ namespace PDF_FlateDecode
         {
             byte[] payload = Stream(Flate("var payload = \"" + new string('A', 160) + "\";", CompressionLevel.NoCompression));
             Assert.Equal("High risk", Check(payload));
+            byte[] damaged = Stream(new byte[] { 0x78, 0x9C, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
+            Assert.Equal("High risk", Check(damaged, payload));
         }
 
         [Fact]
