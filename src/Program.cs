@@ -18,7 +18,10 @@ namespace PDF_FlateDecode
                 return;
             }
             if (!File.Exists(args[0]))
+            {
                 Console.WriteLine("File not found..");
+                return;
+            }
 
             try
             {
@@ -32,7 +35,7 @@ namespace PDF_FlateDecode
         private static void checkPDF(string fileName)
         {
             FileInfo f = new FileInfo(fileName);
-			FileStream fs = f.OpenRead ();
+			using FileStream fs = f.OpenRead ();
 
             byte[] compressedStream = new byte[streamSize];
             ushort compressedCount = 0;
@@ -78,6 +81,7 @@ namespace PDF_FlateDecode
                     switch (state)
                     {
                         case 0:
+                            if (bt != 0x23) hexcharCount = 0; //Only contiguous hex values are counted
                             switch (bt)
                             {
                                 case 0x41: //'A'
@@ -182,20 +186,20 @@ namespace PDF_FlateDecode
                                 state = 0;
                                 subState = 0;
                                 int j = compressedCount-10;
-                                while (compressedStream[j] == 0x0D || compressedStream[j] == 0x0A)
+                                while (j >= 0 && (compressedStream[j] == 0x0D || compressedStream[j] == 0x0A))
                                     j--;
 
-                                byte[] decompressedStream = new byte[j];
+                                MemoryStream decompressedStream = new MemoryStream();
                                 
                                 DeflateStream decompressedStreamFinal = new DeflateStream(
-                                    new MemoryStream(compressedStream, 2, (j-1)), CompressionMode.Decompress);
+                                    new MemoryStream(compressedStream, 2, Math.Max(j-1, 0)), CompressionMode.Decompress);
                                 compressedCount = 0;
                                 try
                                 {
-                                    decompressedStreamFinal.Read(decompressedStream, 0, (j-1));
+                                    decompressedStreamFinal.CopyTo(decompressedStream);
 
                                     internalJSChecking jsChecker = new internalJSChecking();
-                                    if (jsChecker.checkJS(decompressedStream))
+                                    if (jsChecker.checkJS(decompressedStream.ToArray()))
                                     {
                                         Console.WriteLine("High risk");
                                          return;
@@ -250,6 +254,7 @@ namespace PDF_FlateDecode
                                 state = 12;
                                 subState = 0;
                                 readDataState = 0;
+                                goto case 12;
                             }
 
                             else if ((title[subState] == bt) || (TITLE[subState] == bt))
@@ -265,6 +270,7 @@ namespace PDF_FlateDecode
                                 state = 12;
                                 subState = 0;
                                 readDataState = 1;
+                                goto case 12;
                             }
                             else if ((author[subState] == bt) || (AUTHOR[subState] == bt))
                             {
@@ -279,6 +285,7 @@ namespace PDF_FlateDecode
                                 state = 12;
                                 subState = 0;
                                 readDataState = 2;
+                                goto case 12;
                             }
                             else if ((subject[subState] == bt) || (SUBJECT[subState] == bt))
                             {

@@ -54,6 +54,7 @@ namespace PDF_FlateDecode
                             iState = 3;
                             lastDelimiter[0] = 0x28; //left parenthesis
                             lastDelimiter[1] = 0xFF; //dummy
+                            goto case 3;
                         }
                         else if ((funcASCII[subState] == bt) || (FUNCASCII[subState] == bt))
                         {
@@ -63,6 +64,7 @@ namespace PDF_FlateDecode
                         {
                             iState = 0;
                             subState = 0;
+                            goto case 0;
                         }
 
 
@@ -73,6 +75,7 @@ namespace PDF_FlateDecode
                             iState = 3;
                             lastDelimiter[0] = 0x3B; // ; semicolon
                             lastDelimiter[1] = 0x3D; //equal sign
+                            goto case 3;
                         }
                         else if ((varASCII[subState] == bt) || (VARASCII[subState] == bt))
                         {
@@ -82,6 +85,7 @@ namespace PDF_FlateDecode
                         {
                             iState = 0;
                             subState = 0;
+                            goto case 0;
                         }
                         break;
                     case 3:

@@ -92,6 +92,8 @@ namespace PDF_FlateDecode
         {
             Assert.Equal("Clean", Check(Stream(Flate("BT /F1 12 Tf 72 712 Td (Hello) Tj ET", CompressionLevel.Optimal))));
             Assert.Equal("Clean", Check(Stream(Flate("var payload = \"short\";", CompressionLevel.NoCompression))));
+            byte[] font = Text("<< /Type /Font /Subtype /Type1 /BaseFont /Courier#20New#20Bold >>");
+            Assert.Equal("Clean", Check(font, font, font, font, font, font));
         }
 
         [Fact]
@@ -105,20 +107,23 @@ namespace PDF_FlateDecode
         {
             Assert.Equal("Low risk", Check(Text(JavaScriptAction), Text("<< /Title <48656C6C6F> >>")));
             Assert.Equal("Low risk", Check(Text(JavaScriptAction), Text("<< /Title (Quarterly report) >>")));
+            Assert.Equal("Low risk", Check(Text(JavaScriptAction), Text("<</Title(Quarterly report)>>")));
             Assert.Equal("Medium risk", Check(Text(JavaScriptAction), Text("<< /Title () /Author <> >>")));
         }
 
         [Fact]
         public void ManyHexEscapesAreHighRisk()
         {
-            Assert.Equal("High risk", Check(Text("<< /Type /#41ction /S /#4A#61#76#61#53#63#72#69#70#74 /JS (app.alert\\(1\\);) >>")));
+            Assert.Equal("High risk", Check(Text("<< /Type /#45#6D#62#65#64#64#65#64#46#69#6C#65 >>")));
         }
 
         [Fact]
         public void LongQuotedCodeInFlateStreamIsHighRisk()
         {
-            byte[] payload = Stream(Flate("var payload = \"" + new string('A', 160) + "\";", CompressionLevel.NoCompression));
+            byte[] payload = Stream(Flate("var payload = \"" + new string('A', 160) + "\";", CompressionLevel.Optimal));
             Assert.Equal("High risk", Check(payload));
+            Assert.Equal("High risk", Check(Stream(Flate("var s = \"" + new string('A', 160) + "\";", CompressionLevel.NoCompression))));
+            Assert.Equal("High risk", Check(Stream(new byte[0]), payload));
             byte[] damaged = Stream(new byte[] { 0x78, 0x9C, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF });
             Assert.Equal("High risk", Check(damaged, payload));
         }
