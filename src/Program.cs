@@ -34,8 +34,7 @@ namespace PDF_FlateDecode
         }
         private static void checkPDF(string fileName)
         {
-            FileInfo f = new FileInfo(fileName);
-			using FileStream fs = f.OpenRead ();
+            using FileStream fs = File.OpenRead(fileName);
 
             byte[] compressedStream = new byte[streamSize];
             ushort compressedCount = 0;
@@ -68,7 +67,6 @@ namespace PDF_FlateDecode
             bool bSubjectFound = false;
             
             int length = 0;
-            ushort bufferCount = 0;
             ushort hexcharCount = 0;
             byte[] buffer = new byte[256*1024]; //256 KB buffer
 
@@ -397,7 +395,6 @@ namespace PDF_FlateDecode
                             break;
                     }
                 }
-                bufferCount++;
                 
             } while (length >= 256*1024);
 

@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Text;
 
 namespace PDF_FlateDecode
@@ -11,7 +10,6 @@ namespace PDF_FlateDecode
         {
             ushort iState = 0; //Initial state
             ushort subState = 0;
-            byte[] matchingString = new byte[200];
             byte[] lastDelimiter = new byte[2];
             Byte blockingCharacter = 0X22;
             byte prev = 0x00;
