@@ -128,7 +128,7 @@ namespace PDF_FlateDecode
                         break;
                     case 6:
                         //We are looking for starting character of JS code( " or ')
-                        if ((bt == 0x22 || bt == 0x27) && !(isChar(prev)))
+                        if ((bt == 0x22 || bt == 0x27) && !(isLetter(prev)))
                         {
                             blockingCharacter = bt; //0x22 or 0x27
                             iState = 7;
@@ -157,7 +157,7 @@ namespace PDF_FlateDecode
         {
             return !((bt < 0x30 || bt > 0x39) && (bt < 0x41 || bt > 0x5A) && (bt < 0x61 || bt > 0x7A) && bt != 0x5f);
         }
-        private bool isChar(byte bt)
+        private bool isLetter(byte bt)
         {
             return !((bt < 0x41 || bt > 0x5A) && (bt < 0x61 || bt > 0x7A));
         }
