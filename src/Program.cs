@@ -41,7 +41,7 @@ namespace PDF_FlateDecode
             ushort state = 0;
             ushort subState = 0;
 
-            System.Text.ASCIIEncoding asciiEncoding = new System.Text.ASCIIEncoding();
+            ASCIIEncoding asciiEncoding = new ASCIIEncoding();
 
             byte[] flatedecode = asciiEncoding.GetBytes ("flatedecode");
             byte[] FLATEDECODE = asciiEncoding.GetBytes("FLATEDECODE");
@@ -94,7 +94,7 @@ namespace PDF_FlateDecode
                                     break;
                                 case 0x4A: //'J'
                                 case 0x6A: //'j'
-                                    state = 7; // JavaScriipt
+                                    state = 7; // JavaScript
                                     subState = 1;
                                     break;
                                 case 0x53: //'S'

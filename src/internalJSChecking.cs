@@ -16,7 +16,7 @@ namespace PDF_FlateDecode
             int codeFragment = 0;
             int iCounter = 0; //Counts how far we can go in a stream
 
-            System.Text.ASCIIEncoding asciiEncoding = new System.Text.ASCIIEncoding();
+            ASCIIEncoding asciiEncoding = new ASCIIEncoding();
 
             byte[] funcASCII = asciiEncoding.GetBytes("function ");
             byte[] FUNCASCII = asciiEncoding.GetBytes("FUNCTION ");
