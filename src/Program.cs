@@ -72,7 +72,7 @@ namespace PDF_FlateDecode
 
             do
             {
-                length = fs.Read(buffer, 0, 256*1024);
+                length = fs.Read(buffer, 0, buffer.Length);
                 for (int index = 0; index < length; index++)
                 {
                     byte bt = buffer[index];
@@ -396,7 +396,7 @@ namespace PDF_FlateDecode
                     }
                 }
                 
-            } while (length >= 256*1024);
+            } while (length >= buffer.Length);
 
             if (!bJSFound)
                 Console.WriteLine("Clean");
