@@ -132,7 +132,7 @@ namespace PDF_FlateDecode
         public void WrongArgumentsOrMissingFileAreReported()
         {
             Assert.Equal("Usage: PDF_FlateDecode.exe abc.pdf", Run());
-            Assert.StartsWith("File not found..", Run(Path.Combine(Path.GetTempPath(), "no-such-file.pdf")));
+            Assert.Equal("File not found..", Run(Path.Combine(Path.GetTempPath(), "no-such-file.pdf")));
         }
     }
 }
